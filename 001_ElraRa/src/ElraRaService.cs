@@ -160,26 +160,26 @@ namespace ElraRa
                     Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                     FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName);
 
-                Log.WriteToLog(BrinoNo.LogLevels.logINFO, "Starting the application... ");
+                Log.WriteToLog(BrinoNo.LogLevels.Information, "Starting the application... ");
 
-                Log.WriteToLog(BrinoNo.LogLevels.logINFO, $"Loaded configuration with {_config.Printers.Count} printer(s)");
+                Log.WriteToLog(BrinoNo.LogLevels.Information, $"Loaded configuration with {_config.Printers.Count} printer(s)");
 
                 // Initialize job processing concurrency limit
                 int concurrencyLimit = _config.GlobalSettings.ConcurrentThreads;
                 // ConcurrentThreads must be at least 1. Zero or a negative value makes
                 // SemaphoreSlim throw, and the catch below stops the service.
                 _jobProcessingSemaphore = new SemaphoreSlim(concurrencyLimit, concurrencyLimit);
-                Log.WriteToLog(BrinoNo.LogLevels.logINFO, $"Job processing concurrency limit set to {concurrencyLimit}");
+                Log.WriteToLog(BrinoNo.LogLevels.Information, $"Job processing concurrency limit set to {concurrencyLimit}");
 
                 // Initialize SendPDFtoPrinter.exe concurrency limit
                 PrinterMarshaller.InitializeSendPdfSemaphore(concurrencyLimit);
-                Log.WriteToLog(BrinoNo.LogLevels.logINFO, $"SendPDFtoPrinter process concurrency limit set to {concurrencyLimit}");
+                Log.WriteToLog(BrinoNo.LogLevels.Information, $"SendPDFtoPrinter process concurrency limit set to {concurrencyLimit}");
 
                 // Initialize memory monitoring
                 MemoryMonitor.Initialize(_config.GlobalSettings.MaxRamMB);
                 if (_config.GlobalSettings.MaxRamMB > 0)
                 {
-                    Log.WriteToLog(BrinoNo.LogLevels.logINFO, $"Memory monitoring enabled with limit: {_config.GlobalSettings.MaxRamMB} MB");
+                    Log.WriteToLog(BrinoNo.LogLevels.Information, $"Memory monitoring enabled with limit: {_config.GlobalSettings.MaxRamMB} MB");
                 }
 
                 // Create the staging printers for every enabled printer before any job can arrive.
@@ -194,14 +194,14 @@ namespace ElraRa
                 }
                 else
                 {
-                    Log.WriteToLog(BrinoNo.LogLevels.logERROR, "SolviBex server not configured.");
+                    Log.WriteToLog(BrinoNo.LogLevels.Error, "SolviBex server not configured.");
                     Stop();
                 }
 
                 serviceStatus.dwCurrentState = ServiceState.SERVICE_RUNNING;
                 SetServiceStatus(ServiceHandle, ref serviceStatus);
 
-                Log.WriteToLog(BrinoNo.LogLevels.logINFO, "Started the application... ");
+                Log.WriteToLog(BrinoNo.LogLevels.Information, "Started the application... ");
             }
             catch (Exception e)
             {
@@ -214,7 +214,7 @@ namespace ElraRa
         {
             try
             {
-                Log?.WriteToLog(BrinoNo.LogLevels.logDEBUG, "Service Stopping");
+                Log?.WriteToLog(BrinoNo.LogLevels.Debug, "Service Stopping");
 
                 // Stop worker threads
                 StopWorkerThreads();
@@ -227,7 +227,7 @@ namespace ElraRa
                     _timer.Dispose();
                 }
 
-                Log?.WriteToLog(BrinoNo.LogLevels.logINFO, "Service stopped successfully.");
+                Log?.WriteToLog(BrinoNo.LogLevels.Information, "Service stopped successfully.");
             }
             catch (Exception e)
             {
@@ -294,13 +294,13 @@ namespace ElraRa
         {
             if (_workersRunning)
             {
-                Log?.WriteToLog(BrinoNo.LogLevels.logWARN, "Worker threads already running");
+                Log?.WriteToLog(BrinoNo.LogLevels.Warning, "Worker threads already running");
                 return;
             }
 
             if (_config == null)
             {
-                Log?.WriteToLog(BrinoNo.LogLevels.logERROR, "Configuration not loaded, cannot start worker threads");
+                Log?.WriteToLog(BrinoNo.LogLevels.Error, "Configuration not loaded, cannot start worker threads");
                 return;
             }
 
@@ -308,7 +308,7 @@ namespace ElraRa
 
             if (enabledPrinters.Count == 0)
             {
-                Log?.WriteToLog(BrinoNo.LogLevels.logWARN, "No enabled printers found, no worker threads started");
+                Log?.WriteToLog(BrinoNo.LogLevels.Warning, "No enabled printers found, no worker threads started");
                 return;
             }
 
@@ -335,7 +335,7 @@ namespace ElraRa
             _cancellationTokenSource = new CancellationTokenSource();
             _workersRunning = true;
 
-            Log?.WriteToLog(BrinoNo.LogLevels.logINFO,
+            Log?.WriteToLog(BrinoNo.LogLevels.Information,
                 $"Starting {workerCount} worker thread(s) for {enabledPrinters.Count} enabled printer(s), " +
                 $"{distinctQueueCount} unique LocalPrintQueue(s) (concurrent-threads limit: {_config.GlobalSettings.ConcurrentThreads})");
 
@@ -349,7 +349,7 @@ namespace ElraRa
                 };
                 _workerThreads.Add(t);
                 t.Start();
-                Log?.WriteToLog(BrinoNo.LogLevels.logINFO, $"Started worker thread 'Worker-{workerIndex}'");
+                Log?.WriteToLog(BrinoNo.LogLevels.Information, $"Started worker thread 'Worker-{workerIndex}'");
             }
 
             // Queue feeder thread: periodically pushes every enabled printer into the queue
@@ -361,7 +361,7 @@ namespace ElraRa
             _workerThreads.Add(feederThread);
             feederThread.Start();
 
-            Log?.WriteToLog(BrinoNo.LogLevels.logINFO,
+            Log?.WriteToLog(BrinoNo.LogLevels.Information,
                 $"Worker thread pool started successfully: {workerCount} workers processing {enabledPrinters.Count} printers");
         }
 
@@ -373,7 +373,7 @@ namespace ElraRa
             if (!_workersRunning)
                 return;
 
-            Log?.WriteToLog(BrinoNo.LogLevels.logINFO, "Stopping worker threads...");
+            Log?.WriteToLog(BrinoNo.LogLevels.Information, "Stopping worker threads...");
 
             _cancellationTokenSource?.Cancel();
             _workersRunning = false;
@@ -400,7 +400,7 @@ namespace ElraRa
             }
 
             _workerThreads.Clear();
-            Log?.WriteToLog(BrinoNo.LogLevels.logINFO, "All worker threads stopped");
+            Log?.WriteToLog(BrinoNo.LogLevels.Information, "All worker threads stopped");
         }
 
         /// <summary>
@@ -408,7 +408,7 @@ namespace ElraRa
         /// </summary>
         private static void QueueFeederLoop(List<PrinterConfig> printers, CancellationToken cancellationToken)
         {
-            Log?.WriteToLog(BrinoNo.LogLevels.logINFO, "Queue feeder thread started");
+            Log?.WriteToLog(BrinoNo.LogLevels.Information, "Queue feeder thread started");
 
             // The interval is in milliseconds and is read once, when the feeder starts.
             int interval = _config.GlobalSettings.Timer; // ms between enqueue cycles
@@ -452,7 +452,7 @@ namespace ElraRa
                 }
             }
 
-            Log?.WriteToLog(BrinoNo.LogLevels.logINFO, "Queue feeder thread stopped");
+            Log?.WriteToLog(BrinoNo.LogLevels.Information, "Queue feeder thread stopped");
         }
 
         /// <summary>
@@ -461,7 +461,7 @@ namespace ElraRa
         private static void PrinterWorkerLoop(int workerIndex, CancellationToken cancellationToken)
         {
             // Log thread start
-            Log?.WriteToLog(BrinoNo.LogLevels.logINFO, $"Worker-{workerIndex} started");
+            Log?.WriteToLog(BrinoNo.LogLevels.Information, $"Worker-{workerIndex} started");
 
             while (!cancellationToken.IsCancellationRequested)
             {
@@ -483,7 +483,7 @@ namespace ElraRa
                             _ => new SemaphoreSlim(1, 1));
 
                         // Wait for lock on this printer's LocalPrintQueue
-                        Log?.WriteToLog(BrinoNo.LogLevels.logDEBUG,
+                        Log?.WriteToLog(BrinoNo.LogLevels.Debug,
                             $"Worker-{workerIndex} waiting for lock on LocalPrintQueue '{lockKey}' for printer '{printerConfig.PrinterName}' (DeviceID: {printerConfig.DeviceID})");
 
                         // On cancellation this throws before the semaphore is taken, and the catch
@@ -492,20 +492,20 @@ namespace ElraRa
 
                         try
                         {
-                            Log?.WriteToLog(BrinoNo.LogLevels.logDEBUG,
+                            Log?.WriteToLog(BrinoNo.LogLevels.Debug,
                                 $"Worker-{workerIndex} acquired lock, processing printer '{printerConfig.PrinterName}' (DeviceID: {printerConfig.DeviceID}, LocalPrintQueue: {lockKey})");
 
                             // Process this printer
                             GetPrintJob(printerConfig);
 
-                            Log?.WriteToLog(BrinoNo.LogLevels.logDEBUG,
+                            Log?.WriteToLog(BrinoNo.LogLevels.Debug,
                                 $"Worker-{workerIndex} completed processing printer '{printerConfig.PrinterName}'");
                         }
                         finally
                         {
                             // Always release the lock
                             printerLock.Release();
-                            Log?.WriteToLog(BrinoNo.LogLevels.logDEBUG,
+                            Log?.WriteToLog(BrinoNo.LogLevels.Debug,
                                 $"Worker-{workerIndex} released lock on LocalPrintQueue '{lockKey}'");
                         }
                     }
@@ -526,7 +526,7 @@ namespace ElraRa
                 }
             }
 
-            Log?.WriteToLog(BrinoNo.LogLevels.logINFO, $"Worker-{workerIndex} stopped");
+            Log?.WriteToLog(BrinoNo.LogLevels.Information, $"Worker-{workerIndex} stopped");
         }
 
         /// <summary>
@@ -538,7 +538,7 @@ namespace ElraRa
             // skip this tick entirely
             if (!Monitor.TryEnter(_doPrintLock))
             {
-                Log?.WriteToLog(BrinoNo.LogLevels.logWARN, "Previous DoPrint cycle still running, skipping this cycle");
+                Log?.WriteToLog(BrinoNo.LogLevels.Warning, "Previous DoPrint cycle still running, skipping this cycle");
                 return;
             }
 
@@ -546,7 +546,7 @@ namespace ElraRa
             {
                 if (_config == null)
                 {
-                    Log.WriteToLog(BrinoNo.LogLevels.logERROR, "Configuration not loaded");
+                    Log.WriteToLog(BrinoNo.LogLevels.Error, "Configuration not loaded");
                     return;
                 }
 
@@ -554,20 +554,20 @@ namespace ElraRa
 
                 if (enabledPrinters.Count == 0)
                 {
-                    Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, "No enabled printers found");
+                    Log.WriteToLog(BrinoNo.LogLevels.Debug, "No enabled printers found");
                     return;
                 }
 
-                Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, $"Starting parallel processing for {enabledPrinters.Count} printer(s)");
+                Log.WriteToLog(BrinoNo.LogLevels.Debug, $"Starting parallel processing for {enabledPrinters.Count} printer(s)");
 
                 // One parallel job fetch per printer.
                 Task.WaitAll(enabledPrinters.Select(printer => Task.Run(() =>
                 {
                     try
                     {
-                        Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, $"[{printer.PrinterName}] Starting job fetch and processing");
+                        Log.WriteToLog(BrinoNo.LogLevels.Debug, $"[{printer.PrinterName}] Starting job fetch and processing");
                         GetPrintJob(printer);
-                        Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, $"[{printer.PrinterName}] Completed job fetch and processing");
+                        Log.WriteToLog(BrinoNo.LogLevels.Debug, $"[{printer.PrinterName}] Completed job fetch and processing");
                     }
                     catch (Exception e)
                     {
@@ -575,7 +575,7 @@ namespace ElraRa
                     }
                 })).ToArray());
 
-                Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, $"Completed parallel processing for {enabledPrinters.Count} printer(s)");
+                Log.WriteToLog(BrinoNo.LogLevels.Debug, $"Completed parallel processing for {enabledPrinters.Count} printer(s)");
 
                 // Log memory stats after processing cycle
                 MemoryMonitor.LogMemoryStats();
@@ -638,7 +638,7 @@ namespace ElraRa
                 sb.AppendFormat("--{0}--\r\n", boundary);
                 string requestBody = sb.ToString();
 
-                Log?.WriteToLog(BrinoNo.LogLevels.logDEBUG,
+                Log?.WriteToLog(BrinoNo.LogLevels.Debug,
                     $"Sending form fields - Host: {localHostName}, Application: {"Cloud DA"}, Build: {clientBuild}");
 
                 string jobsEndpoint = CombineUrl(_config.GlobalSettings.SolviBexCloudServer, "/netZcom/rest/v4/gtx/printjobs/allnew");
@@ -666,7 +666,7 @@ namespace ElraRa
                 {
                     string tempPath = TempPath;
 
-                    Log.WriteToLog(BrinoNo.LogLevels.logINFO, "Number of Jobs Found: " + (response.PrintJobs?.Length ?? 0));
+                    Log.WriteToLog(BrinoNo.LogLevels.Information, "Number of Jobs Found: " + (response.PrintJobs?.Length ?? 0));
 
                     // A missing job array is treated as empty.
                     foreach (PrintJob data in response.PrintJobs ?? new PrintJob[0])
@@ -676,13 +676,13 @@ namespace ElraRa
                             // Check memory before processing each job
                             if (!MemoryMonitor.CheckMemoryLimit())
                             {
-                                Log?.WriteToLog(BrinoNo.LogLevels.logWARN,
+                                Log?.WriteToLog(BrinoNo.LogLevels.Warning,
                                     $"[{printerConfig.PrinterName}] Memory limit exceeded, waiting for memory to be available before processing job {data.JobID}");
 
                                 // Wait up to 30 seconds for memory to become available
                                 if (!MemoryMonitor.WaitForMemoryAvailable(30000))
                                 {
-                                    Log?.WriteToLog(BrinoNo.LogLevels.logERROR,
+                                    Log?.WriteToLog(BrinoNo.LogLevels.Error,
                                         $"[{printerConfig.PrinterName}] Skipping job {data.JobID} due to memory constraints");
                                     // A job skipped here is not written to the job file. Only
                                     // processed jobs advance the last job ID.
@@ -702,12 +702,12 @@ namespace ElraRa
                 }
                 else
                 {
-                    Log.WriteToLog(BrinoNo.LogLevels.logERROR, "no response from the server");
+                    Log.WriteToLog(BrinoNo.LogLevels.Error, "no response from the server");
                 }
             }
             catch (Exception e)
             {
-                Log.WriteToLog(BrinoNo.LogLevels.logERROR, e.Message);
+                Log.WriteToLog(BrinoNo.LogLevels.Error, e.Message);
             }
         }
 
@@ -729,18 +729,18 @@ namespace ElraRa
             // Atomically reserve this job - whichever caller gets here first processes it; the other simply skips.
             if (!_processingJobs.TryAdd(jobKey, 0))
             {
-                Log.WriteToLog(BrinoNo.LogLevels.logWARN, $"[{printerConfig.PrinterName}] Job {job.JobID} is already being processed, skipping duplicate");
+                Log.WriteToLog(BrinoNo.LogLevels.Warning, $"[{printerConfig.PrinterName}] Job {job.JobID} is already being processed, skipping duplicate");
                 return;
             }
 
             try
             {
-                Log.WriteToLog(BrinoNo.LogLevels.logINFO, $"[{printerConfig.PrinterName}] Processing job {job.JobID}: {job.FileName}");
+                Log.WriteToLog(BrinoNo.LogLevels.Information, $"[{printerConfig.PrinterName}] Processing job {job.JobID}: {job.FileName}");
 
                 // PaperSize override; an invalid setting falls back to Auto.
                 if (!PdfPassthrough.TryParsePaperSizeSetting(printerConfig.PaperSize, out int paperCode))
                 {
-                    Log.WriteToLog(BrinoNo.LogLevels.logWARN,
+                    Log.WriteToLog(BrinoNo.LogLevels.Warning,
                         $"[{printerConfig.PrinterName}] Invalid PaperSize '{printerConfig.PaperSize}' - falling back to Auto");
                     // Zero is the code used for Auto paper size.
                     paperCode = 0;
@@ -788,7 +788,7 @@ namespace ElraRa
                 if (managingQueue & !fetchPDF)
                 {
 
-                    Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, $"[{printerConfig.PrinterName}] Sending Job to queue: " + printerConfig.LocalPrintQueue);
+                    Log.WriteToLog(BrinoNo.LogLevels.Debug, $"[{printerConfig.PrinterName}] Sending Job to queue: " + printerConfig.LocalPrintQueue);
 
                     string tempPath = TempPath;
                     // Example: JobID 1234 gives "<TempPath>\1234_.spl".
@@ -812,7 +812,7 @@ namespace ElraRa
                 else if (managingQueue & fetchPDF)
                 {
 
-                    Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, $"[{printerConfig.PrinterName}] Start of sending PDF to Managing Queue");
+                    Log.WriteToLog(BrinoNo.LogLevels.Debug, $"[{printerConfig.PrinterName}] Start of sending PDF to Managing Queue");
                     //Get Pdf stream into byte array
                     byte[] printFile;
                     using (var memoryStream = new MemoryStream())
@@ -822,7 +822,7 @@ namespace ElraRa
                     }
                     if (printerConfig.PdfPassthrough)
                     {
-                        Log.WriteToLog(BrinoNo.LogLevels.logINFO,
+                        Log.WriteToLog(BrinoNo.LogLevels.Information,
                             $"[{printerConfig.PrinterName}] PdfPassthrough enabled - sending PDF directly to printer's PDF interpreter " +
                             $"Copies={job.Copies}, Duplex={job.Duplex}, Color={job.Color}, UserName={job.UserName}");
                         PrinterMarshaller.SendPdfPassthrough(printerConfig.LocalPrintQueue.Split('|'), printFile,
@@ -838,7 +838,7 @@ namespace ElraRa
                         if (!updateSplUserName && !equitrac)
                         {
                             // No PJL injection needed - print directly without spool capture
-                            Log.WriteToLog(BrinoNo.LogLevels.logINFO,
+                            Log.WriteToLog(BrinoNo.LogLevels.Information,
                                 $"[{printerConfig.PrinterName}] No PJL injection needed - printing directly (no spool capture) " +
                                 $"Copies={job.Copies}, Duplex={job.Duplex}, Color={job.Color}, UserName={job.UserName}");
                             PrinterMarshaller.SendPdfToPrinterNoCapture(printerConfig.LocalPrintQueue.Split('|'), printFile,
@@ -851,7 +851,7 @@ namespace ElraRa
                             if (equitrac)
                                 pjlFields = pjlFields + (pjlFields.Length > 0 ? "+" : "") + "HOSTLOGINNAME";
 
-                            Log.WriteToLog(BrinoNo.LogLevels.logINFO,
+                            Log.WriteToLog(BrinoNo.LogLevels.Information,
                                 $"[{printerConfig.PrinterName}] PJL injection ({pjlFields}) via staging queue " +
                                 $"Copies={job.Copies}, Duplex={job.Duplex}, Color={job.Color}, UserName={job.UserName}");
                             PrinterMarshaller.SendPdfToPrinterViaStagingQueue(printerConfig.LocalPrintQueue.Split('|'), printFile,
@@ -863,7 +863,7 @@ namespace ElraRa
                 else if (!managingQueue & fetchPDF)
                 {
                     //If the local queue is not set, use the PrinterIP
-                    Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, $"[{printerConfig.PrinterName}] Start of sending PDF to Printer (direct print, no queue management)");
+                    Log.WriteToLog(BrinoNo.LogLevels.Debug, $"[{printerConfig.PrinterName}] Start of sending PDF to Printer (direct print, no queue management)");
                     //Get Pdf stream into byte array
                     byte[] printFile;
                     using (var memoryStream = new MemoryStream())
@@ -877,7 +877,7 @@ namespace ElraRa
                         // If Printer IP is set, use it to send the PDF, otherwise the local queue
                         if (PrinterMarshaller.UsePrinterIpForPassthrough(printerConfig.LocalPrintQueue, printerConfig.PrinterIP))
                         {
-                            Log.WriteToLog(BrinoNo.LogLevels.logINFO,
+                            Log.WriteToLog(BrinoNo.LogLevels.Information,
                                 $"[{printerConfig.PrinterName}] PdfPassthrough enabled - sending PDF directly to printer's PDF interpreter via PrinterIP " +
                                 $"Copies={job.Copies}, Duplex={job.Duplex}, Color={job.Color}, UserName={job.UserName}");
                             // The final argument is true when the targets are printer IPs and
@@ -888,7 +888,7 @@ namespace ElraRa
                         }
                         else
                         {
-                            Log.WriteToLog(BrinoNo.LogLevels.logINFO,
+                            Log.WriteToLog(BrinoNo.LogLevels.Information,
                                 $"[{printerConfig.PrinterName}] PdfPassthrough enabled - sending PDF directly to printer's PDF interpreter " +
                                 $"Copies={job.Copies}, Duplex={job.Duplex}, Color={job.Color}, UserName={job.UserName}");
                             PrinterMarshaller.SendPdfPassthrough(printerConfig.LocalPrintQueue.Split('|'), printFile,
@@ -903,14 +903,14 @@ namespace ElraRa
                         if (string.IsNullOrWhiteSpace(printerConfig.LocalPrintQueue))
                         {
                             // Without a LocalPrintQueue this job has no valid target - skip it.
-                            Log.WriteToLog(BrinoNo.LogLevels.logERROR,
+                            Log.WriteToLog(BrinoNo.LogLevels.Error,
                                 $"[{printerConfig.PrinterName}] Job {job.JobID}: FetchPDF=true without PdfPassthrough requires a LocalPrintQueue " +
                                 $"(prints via SumatraPDF through a Windows driver) - PrinterIP alone is only usable when PdfPassthrough=true " +
                                 $"or FetchPDF=false; job skipped");
                         }
                         else
                         {
-                            Log.WriteToLog(BrinoNo.LogLevels.logINFO,
+                            Log.WriteToLog(BrinoNo.LogLevels.Information,
                                 $"[{printerConfig.PrinterName}] Printing directly with sendPDFtoPrinter.exe for Copies={job.Copies}, " +
                                 $"Duplex={job.Duplex}, Color={job.Color}, UserName={job.UserName}");
 
@@ -924,7 +924,7 @@ namespace ElraRa
                 else if (!managingQueue & !fetchPDF)
                 {
 
-                    Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, $"[{printerConfig.PrinterName}] Start of sending SPL to Printer");
+                    Log.WriteToLog(BrinoNo.LogLevels.Debug, $"[{printerConfig.PrinterName}] Start of sending SPL to Printer");
 
                     string tempPath = TempPath;
                     string tempFilePath = Path.Combine(tempPath, job.JobID + "_" + _extension);
@@ -958,9 +958,9 @@ namespace ElraRa
                             // A non-zero exit code is only logged. The job is still recorded as
                             // handled.
                             if (printingprocess.ExitCode == 0)
-                                Log.WriteToLog(BrinoNo.LogLevels.logINFO, $"[{printerConfig.PrinterName}] Print Job {job.JobID} sent to printer: {printerIP.Split(':')[0]}");
+                                Log.WriteToLog(BrinoNo.LogLevels.Information, $"[{printerConfig.PrinterName}] Print Job {job.JobID} sent to printer: {printerIP.Split(':')[0]}");
                             else
-                                Log.WriteToLog(BrinoNo.LogLevels.logINFO, $"[{printerConfig.PrinterName}] Print Job {job.JobID} failed at printer: {printerIP.Split(':')[0]}");
+                                Log.WriteToLog(BrinoNo.LogLevels.Information, $"[{printerConfig.PrinterName}] Print Job {job.JobID} failed at printer: {printerIP.Split(':')[0]}");
                         }
                         printingprocess.Close();
                     }
@@ -976,7 +976,7 @@ namespace ElraRa
                     // configured.
                     if (!string.IsNullOrEmpty(printerConfig.LocalPrintQueue))
                     {
-                        Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, $"[{printerConfig.PrinterName}] Sending Job to queue: " + printerConfig.LocalPrintQueue);
+                        Log.WriteToLog(BrinoNo.LogLevels.Debug, $"[{printerConfig.PrinterName}] Sending Job to queue: " + printerConfig.LocalPrintQueue);
                         PrinterMarshaller.SendLocalQueue(printerConfig.LocalPrintQueue.Split('|'), printFile,
                             job.FileName, job.UserName, job.Copies, false);
                     }
@@ -1010,7 +1010,7 @@ namespace ElraRa
             }
             catch (Exception e)
             {
-                Log?.WriteToLog(BrinoNo.LogLevels.logWARN, $"Failed to get local IP address: {e.Message}");
+                Log?.WriteToLog(BrinoNo.LogLevels.Warning, $"Failed to get local IP address: {e.Message}");
                 return "Unknown";
             }
         }
@@ -1048,7 +1048,7 @@ namespace ElraRa
                 }
 
                 var webResponse = (HttpWebResponse)webRequest.GetResponse();
-                Log.WriteToLog(BrinoNo.LogLevels.logDEBUG, "Server Response: " + webResponse.StatusDescription);
+                Log.WriteToLog(BrinoNo.LogLevels.Debug, "Server Response: " + webResponse.StatusDescription);
                 if (webResponse.StatusCode == HttpStatusCode.OK)
                 {
                     // The body is copied so the response can be disposed here. The caller owns the

@@ -37,7 +37,7 @@ namespace ElraRa
                 {
                     _isEnabled = false;
                     _maxRamBytes = 0;
-                    ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.levINFO, "Memory monitoring DISABLED (max-ram-mb = 0)");
+                    ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.Information, "Memory monitoring DISABLED (max-ram-mb = 0)");
                 }
                 else
                 {
@@ -45,7 +45,7 @@ namespace ElraRa
                     // The cast to long comes before the multiply, so limits of 2048 MB and above
                     // do not overflow int. For example, 4096 MB gives 4,294,967,296 bytes.
                     _maxRamBytes = (long)maxRamMB * 1024 * 1024;
-                    ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.levINFO, 
+                    ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.Information, 
                         $"Memory monitoring ENABLED with limit: {maxRamMB} MB ({_maxRamBytes:N0} bytes)");
                 }
             }
@@ -104,7 +104,7 @@ namespace ElraRa
             int currentMB = (int)(currentUsage / (1024 * 1024));
             int maxMB = (int)(_maxRamBytes / (1024 * 1024));
             
-            ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.levWARN,
+            ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.Warning,
                 $"Memory limit exceeded: {currentMB} MB / {maxMB} MB ({GetMemoryUsagePercentage()}%)");
             
             return false;
@@ -137,7 +137,7 @@ namespace ElraRa
                     // common already-under-limit path stays silent.
                     if (attempts > 0)
                     {
-                        ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.levINFO,
+                        ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.Information,
                             $"Memory now available: {GetCurrentMemoryUsageMB()} MB / {_maxRamBytes / (1024 * 1024)} MB");
                     }
                     return true;
@@ -148,7 +148,7 @@ namespace ElraRa
                 // Force GC periodically to free up memory
                 if (DateTime.Now - _lastGCTime > _minGCInterval)
                 {
-                    ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.levWARN,
+                    ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.Warning,
                         $"Forcing garbage collection to free memory (attempt {attempts})");
                     
                     // The full blocking collection runs on the calling thread and can take a
@@ -165,7 +165,7 @@ namespace ElraRa
                 System.Threading.Thread.Sleep(1000);
             }
 
-            ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.levERR,
+            ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.Error,
                 $"Timeout waiting for memory to be available after {timeoutMs}ms. " +
                 $"Current: {GetCurrentMemoryUsageMB()} MB, Limit: {_maxRamBytes / (1024 * 1024)} MB");
             
@@ -185,7 +185,7 @@ namespace ElraRa
             int maxMB = (int)(_maxRamBytes / (1024 * 1024));
             int percent = GetMemoryUsagePercentage();
             
-            ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.levDEBUG,
+            ElraRaService.Log?.WriteToLog(BrinoNo.LogLevels.Debug,
                 $"Memory usage: {currentMB} MB / {maxMB} MB ({percent}%)");
         }
     }

@@ -27,7 +27,7 @@ namespace ElraRa
         {
             try
             {
-                ElraRaService.Log.WriteToLog(BrinoNo.LogLevels.logINFO, "Timer event triggered", false, "OnTimedEvent", false, false);
+                ElraRaService.Log.WriteToLog(BrinoNo.LogLevels.Information, "Timer event triggered", false, "OnTimedEvent", false, false);
                 // The timer is stopped while printing so a slow DoPrint cannot overlap with the
                 // next elapsed event; the interval restarts only after printing returns.
                 _timer.Stop();
@@ -36,7 +36,7 @@ namespace ElraRa
             }
             catch (Exception ex)
             {
-                ElraRaService.Log.WriteToLog(BrinoNo.LogLevels.logERROR, "Error in timer event: " + ex.Message, false, "OnTimedEvent", false, false);
+                ElraRaService.Log.WriteToLog(BrinoNo.LogLevels.Error, "Error in timer event: " + ex.Message, false, "OnTimedEvent", false, false);
             }
         }
     }
