@@ -13,7 +13,7 @@ dotnet build stubs/StandIns -o run/standins -v q -nologo
 rm -rf run/spool run/cloud run/printer run/bin/Logs run/bin/temp run/bin/Jobs_*.txt run/elrara.lock
 cp -r example/spool run/spool
 cp -r example/cloud run/cloud
-mkdir -p run/printer "run/C:/Windows/Sysnative"
+mkdir -p run/printer "run/bin/C:/Windows/Sysnative"
 cp "$config" run/bin/config.json
 cp stubs/SendPDFtoPrinter.exe run/bin/
 setting() { sed -n "s/.*\"$1\": *\"\([^\"]*\)\".*/\1/p" "$config" | head -n 1; }
@@ -22,7 +22,7 @@ export ELRARA_SPOOL="$top/run/spool" MONO_IOMAP=all LD_LIBRARY_PATH="$top/stubs/
 cd run
 mono standins/StandIns.exe cloud "${port:-8765}" "$(setting customer-id)" printer &
 standins=$!
-mono-service --debug -d:"$top/run" -l:"$top/run/elrara.lock" bin/ElraRa.exe &
+mono-service --debug -d:"$top/run/bin" -l:"$top/run/elrara.lock" "$top/run/bin/ElraRa.exe" &
 service=$!
 trap 'kill -TERM $service 2>/dev/null; wait $service; kill $standins' TERM INT
 wait $service || true

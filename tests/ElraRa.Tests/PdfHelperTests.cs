@@ -45,7 +45,7 @@ namespace ElraRa.Tests
             Assert.Equal("Ricoh MP C3004 PS", File.ReadAllText(Path.Combine(Rig.Spool, "Q_ST (ElraRa staging)", "driver")).Trim());
             string job = Rig.Printed(queue).Single();
             Assert.Contains("@PJL SET USERNAME=\"j.smith\"\r\n@PJL SET HOSTLOGINNAME=\"j.smith\"\r\n@PJL ENTER LANGUAGE=PDF\r\n%PDF", job);
-            Assert.Single(job.Split('\n').Where(line => line.StartsWith("@PJL SET USERNAME")));
+            Assert.Single(job.Split('\n'), line => line.StartsWith("@PJL SET USERNAME"));
             Assert.Equal("1", Rig.JobsFile("ST"));
         }
 

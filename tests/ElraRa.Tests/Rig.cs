@@ -1,13 +1,11 @@
 using System;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using ElraRa.Configuration;
 using Newtonsoft.Json.Linq;
 using StandIns;
@@ -100,8 +98,12 @@ namespace ElraRa.Tests
         public static string[] Printed(string queueDir) =>
             Directory.GetFiles(queueDir, "*.prn").OrderBy(f => f).Select(f => Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(f))).ToArray();
 
-        public static string[] NetworkPrinted() =>
-            Directory.GetFiles(Network).Select(f => Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(f))).ToArray();
+        /// <summary>What the network printer stand-in received, a connection still open included.</summary>
+        public static string[] NetworkPrinted() => Directory.GetFiles(Network).Select(f =>
+        {
+            using (var file = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(file, Encoding.GetEncoding(28591)).ReadToEnd();
+        }).ToArray();
 
         public static string JobsFile(string device)
         {
@@ -117,12 +119,31 @@ namespace ElraRa.Tests
                 Thread.Sleep(100);
         }
 
-        /// <summary>Sets an appSettings value of the test process, as App.config would.</summary>
-        public static void AppSetting(string key, string value)
+        /// <summary>
+        /// Runs action in a new AppDomain whose config file holds these appSettings, as App.config
+        /// would, and returns what the action put under "result" with AppDomain.SetData.
+        /// </summary>
+        public static string WithAppSettings(string chkUseNLog, string timeStampFormat, string logRoot, CrossAppDomainDelegate action)
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-            settings[key] = value;
+            var setup = AppDomain.CurrentDomain.SetupInformation;
+            var config = XDocument.Load(setup.ConfigurationFile);
+            config.Root.Elements("appSettings").Remove();
+            config.Root.AddFirst(new XElement("appSettings",
+                new XElement("add", new XAttribute("key", "chkUseNLog"), new XAttribute("value", chkUseNLog)),
+                new XElement("add", new XAttribute("key", "TimeStampFormat"), new XAttribute("value", timeStampFormat))));
+            setup.ConfigurationFile = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".config");
+            config.Save(setup.ConfigurationFile);
+            AppDomain domain = AppDomain.CreateDomain("settings", null, setup);
+            try
+            {
+                domain.SetData("root", logRoot);
+                domain.DoCallBack(action);
+                return (string)domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
     }
 }
