@@ -11,11 +11,9 @@ namespace ElraRa.Tests
     /// </summary>
     public class ServiceTests
     {
+        // OnStart and OnStop as the service host calls them.
         private static void Call(ElraRaService service, string method, params object[] args) =>
-            typeof(ServiceTestsAccess).BaseType.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(service, args);
-
-        private class ServiceTestsAccess : System.ServiceProcess.ServiceBase { }
+            typeof(ElraRaService).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
 
         private static void WriteConfigJson(SolviBexConfig config) =>
             File.WriteAllText(Path.Combine(ElraRaService.AssemblyPath, "config.json"), JsonConvert.SerializeObject(config));
