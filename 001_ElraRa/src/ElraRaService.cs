@@ -196,6 +196,8 @@ namespace ElraRa
                 {
                     Log.WriteToLog(BrinoNo.LogLevels.Error, "SolviBex server not configured.");
                     Stop();
+                    // The service is stopped, so it must not be reported as running below.
+                    return;
                 }
 
                 serviceStatus.dwCurrentState = ServiceState.SERVICE_RUNNING;
@@ -684,19 +686,22 @@ namespace ElraRa
                                 {
                                     Log?.WriteToLog(BrinoNo.LogLevels.Error,
                                         $"[{printerConfig.PrinterName}] Skipping job {data.JobID} due to memory constraints");
-                                    // A job skipped here is not written to the job file. Only
-                                    // processed jobs advance the last job ID.
-                                    continue;
+                                    // A job skipped here is not written to the job file, and the
+                                    // batch ends here, so no later job advances the last job ID
+                                    // past it and it is tried again on the next cycle.
+                                    break;
                                 }
                             }
 
-                            // The per-job catch lets one failing job leave the rest of the batch
-                            // running.
-                            ProcessSingleJob(data, printerConfig, _jobsFileName, fetchPDF, managingQueue, _extension, headers);
+                            // A job that fails or is not done ends the batch, so the last job ID
+                            // never passes it and it is tried again first on the next cycle.
+                            if (!ProcessSingleJob(data, printerConfig, _jobsFileName, fetchPDF, managingQueue, _extension, headers))
+                                break;
                         }
                         catch (Exception jobEx)
                         {
                             Log?.WriteErrorToLog($"[{printerConfig.PrinterName}] Error processing job {data.JobID}: {jobEx.Message}", jobEx);
+                            break;
                         }
                     }
                 }
@@ -712,9 +717,9 @@ namespace ElraRa
         }
 
         /// <summary>
-        /// Process a single print job.
+        /// Process a single print job. Returns true when the job was handled and recorded.
         /// </summary>
-        private static void ProcessSingleJob(
+        private static bool ProcessSingleJob(
             PrintJob job,
             PrinterConfig printerConfig,
             string jobsFileName,
@@ -730,7 +735,7 @@ namespace ElraRa
             if (!_processingJobs.TryAdd(jobKey, 0))
             {
                 Log.WriteToLog(BrinoNo.LogLevels.Warning, $"[{printerConfig.PrinterName}] Job {job.JobID} is already being processed, skipping duplicate");
-                return;
+                return false;
             }
 
             try
@@ -777,10 +782,11 @@ namespace ElraRa
 
 
                 //file is the file that was retrived from the SolviBex cloud for sending directly to the printer
-                if (file == null)
+                // WebRequestHelper gives Stream.Null when the download failed.
+                if (file == null || file == Stream.Null)
                 {
                     Log.WriteErrorToLog("Could not fetch file " + job.FileName + " from netZcore PRINT cloud", new ArgumentNullException());
-                    return;
+                    return false;
                 }
 
                 // `&` on two bools gives the same result as `&&`. The four branches cover every
@@ -985,6 +991,7 @@ namespace ElraRa
                 // Reached only when the branch above ran without an exception. Jobs run in server
                 // order, so the file ends up holding the ID of the last job processed.
                 UpdateLastJobId(jobsFileName, job.JobID);
+                return true;
             }
             finally
             {
@@ -1072,6 +1079,8 @@ namespace ElraRa
 
             catch (WebException ex)
             {
+                // An error status carries its response, which holds the connection until disposed.
+                ex.Response?.Dispose();
                 Log.WriteErrorToLog("Print Server: " + ex.Status.ToString(), ex);
             }
             catch (Exception e)

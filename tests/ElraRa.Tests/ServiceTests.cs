@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using ElraRa.Configuration;
 using Newtonsoft.Json;
@@ -71,6 +72,18 @@ namespace ElraRa.Tests
 
             Assert.Equal("3", Rig.JobsFile("POLL"));
             Assert.Equal(new[] { "\x1B\0\xFF\n\r", "\x02\x02", "\x03" }, Rig.Printed(queue));
+
+            // A job whose file the server does not give is neither printed nor passed by a later job.
+            Rig.AddJob("POLL", 4, new byte[] { 4 }, pdf: false);
+            Rig.AddJob("POLL", 5, new byte[] { 5 }, pdf: false);
+            string missing = Path.Combine(Rig.Cloud, "POLL", "PTJ4_.spl");
+            File.Move(missing, missing + ".later");
+            ElraRaService.GetPrintJob(printer);
+            Assert.Equal(("3", 3), (Rig.JobsFile("POLL"), Rig.Printed(queue).Length));
+            File.Move(missing + ".later", missing);
+            ElraRaService.GetPrintJob(printer);
+            Assert.Equal("5", Rig.JobsFile("POLL"));
+            Assert.Equal(new[] { "\x04", "\x05" }, Rig.Printed(queue).Skip(3));
         }
 
         [Fact]
