@@ -233,13 +233,12 @@ public class BrinoNo
                 }
             }
 
-            // The filename moves to today's file even when the level check below rejects the
-            // message, so the change event for that day switch is never raised, because it is only
-            // raised after a successful write.
-            this.sLogFilename = sCurrentLogFilename;
-
             if (bForceToLog || LogLevelMinimum <= LogLevel)
             {
+                // The filename moves to today's file only for a message that is written, so a
+                // message the level rejects leaves the day switch, and its change event, to the
+                // next one.
+                this.sLogFilename = sCurrentLogFilename;
 
                 //TimeStampFormat override?
                 if (!String.IsNullOrEmpty(sLogText))
@@ -343,9 +342,10 @@ public class BrinoNo
                 }
                 catch (Exception)
                 {
-                    // On a failed write the change event is not raised, and the next successful
-                    // write will not raise it either because the old name has already been
-                    // replaced.
+                    // On a failed write the change event is not raised; the old name is put back
+                    // so the next successful write raises it.
+                    if (bOldLogRaiseEvent)
+                        this.sLogFilename = sPreviousLogFilename;
                     return (false);
                 }
 

@@ -69,6 +69,8 @@ namespace ElraRa.Tests
             LogFilenameChangedEventArgs change = null;
             log.LogFilenameChanged += (sender, e) => change = e;
 
+            // A message below the level writes nothing, so the day switch waits for the next one.
+            log.WriteToLog(LogLevels.Debug, "below the level");
             log.WriteToLog(LogLevels.Information, "today");
 
             Assert.False(File.Exists(old));
