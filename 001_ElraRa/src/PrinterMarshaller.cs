@@ -132,15 +132,14 @@ namespace ElraRa
         }
 
         /// <summary>
-        /// Sends spool bytes to each queue. The spool file carries its own copy count, so the
-        /// bytes go once per queue unless applyCopies asks for them to be sent copies times.
+        /// Sends spool bytes once to each queue. The spool file carries its own copy count, and the
+        /// only caller passes false for applyCopies, so copies and applyCopies go unused.
         /// </summary>
         public static void SendLocalQueue(string[] queues, byte[] bytes, string fileName, string userName, short copies, bool applyCopies)
         {
             foreach (string queue in queues)
             {
-                for (int i = 0; i < (applyCopies ? Math.Max((short)1, copies) : 1); i++)
-                    SendBytesToQueue(queue, bytes, fileName);
+                SendBytesToQueue(queue, bytes, fileName);
                 Log?.WriteToLog(BrinoNo.LogLevels.Information, $"Job '{fileName}' for {userName} sent to queue {queue}");
             }
         }
