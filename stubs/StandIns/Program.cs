@@ -128,7 +128,9 @@ namespace StandIns
                 try { client = _listener.AcceptTcpClient(); }
                 catch (Exception) { return; }
                 using (client)
-                using (var file = File.Create(Path.Combine(_folder, $"{DateTime.Now:yyyyMMddHHmmssfff}-{Interlocked.Increment(ref _count)}.prn")))
+                // Readable while the connection is still open, so a reader meets no sharing violation.
+                using (var file = new FileStream(Path.Combine(_folder, $"{DateTime.Now:yyyyMMddHHmmssfff}-{Interlocked.Increment(ref _count)}.prn"),
+                    FileMode.Create, FileAccess.Write, FileShare.Read))
                 {
                     client.GetStream().CopyTo(file);
                 }
