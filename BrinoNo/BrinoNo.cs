@@ -172,9 +172,8 @@ public class BrinoNo
         */
         if (useNLog)
         {
-            string logLevelErrors, threadId, outputFormat;
-            // Despite its name this holds the process id, filling the {PID} slot of outputFormat.
-            logLevelErrors= Process.GetCurrentProcess().Id.ToString();
+            string processId, threadId, outputFormat;
+            processId= Process.GetCurrentProcess().Id.ToString();
             threadId = Thread.CurrentThread.ManagedThreadId.ToString();
             outputFormat = @"{PID}|{Thread}|{Method}|{Message}";
             // Fatal is 1 and Trace is 6, so a message passes when its level is at or below the
@@ -183,12 +182,12 @@ public class BrinoNo
             {
                 switch(LogLevelMinimum)
                 {
-                    case LogLevels.Fatal: Logger.Fatal(outputFormat, logLevelErrors, threadId, sCallerMemberName, sLogText); break;
-                    case LogLevels.Error: Logger.Error(outputFormat, logLevelErrors, threadId, sCallerMemberName, sLogText); break;
-                    case LogLevels.Warning: Logger.Warn(outputFormat, logLevelErrors, threadId, sCallerMemberName, sLogText); break;
-                    case LogLevels.Information: Logger.Info(outputFormat, logLevelErrors, threadId, sCallerMemberName, sLogText); break;
-                    case LogLevels.Debug: Logger.Debug(outputFormat, logLevelErrors, threadId, sCallerMemberName, sLogText); break;
-                    case LogLevels.Trace: Logger.Trace(outputFormat, logLevelErrors, threadId, sCallerMemberName, sLogText); break;
+                    case LogLevels.Fatal: Logger.Fatal(outputFormat, processId, threadId, sCallerMemberName, sLogText); break;
+                    case LogLevels.Error: Logger.Error(outputFormat, processId, threadId, sCallerMemberName, sLogText); break;
+                    case LogLevels.Warning: Logger.Warn(outputFormat, processId, threadId, sCallerMemberName, sLogText); break;
+                    case LogLevels.Information: Logger.Info(outputFormat, processId, threadId, sCallerMemberName, sLogText); break;
+                    case LogLevels.Debug: Logger.Debug(outputFormat, processId, threadId, sCallerMemberName, sLogText); break;
+                    case LogLevels.Trace: Logger.Trace(outputFormat, processId, threadId, sCallerMemberName, sLogText); break;
                     default: break;
                 }
             }
