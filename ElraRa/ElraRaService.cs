@@ -115,11 +115,11 @@ namespace ElraRa
             {
                 // The folder is created on first access and recreated if it was deleted, so
                 // callers can write to it without checking.
-                var uri = Path.Combine(AssemblyPath, "temp");
-                if (!Directory.Exists(uri))
-                    Directory.CreateDirectory(uri);
+                var path = Path.Combine(AssemblyPath, "temp");
+                if (!Directory.Exists(path))
+                    Directory.CreateDirectory(path);
 
-                return uri;
+                return path;
             }
         }
 
@@ -600,7 +600,7 @@ namespace ElraRa
             try
 
             {
-                String _extension = printerConfig.FetchPDF ? ".pdf" : ".spl";
+                String extension = printerConfig.FetchPDF ? ".pdf" : ".spl";
                 bool fetchPDF = printerConfig.FetchPDF;
                 Boolean managingQueue = printerConfig.ManagingQueue;
                 String localHostName = Environment.MachineName;
@@ -614,8 +614,8 @@ namespace ElraRa
 
                 Response response = new Response();
 
-                string _jobsFileName = "Jobs_" + printerConfig.DeviceID + ".txt";
-                string lastJobId = GetLastJobId(_jobsFileName);
+                string jobsFileName = "Jobs_" + printerConfig.DeviceID + ".txt";
+                string lastJobId = GetLastJobId(jobsFileName);
 
                 // The same boundary string must appear in the Content-Type header passed below, or
                 // the server cannot split the body.
@@ -641,7 +641,7 @@ namespace ElraRa
                 string requestBody = sb.ToString();
 
                 Log?.WriteToLog(BrinoNo.LogLevels.Debug,
-                    $"Sending form fields - Host: {localHostName}, Application: {"Cloud DA"}, Build: {clientBuild}");
+                    $"Sending form fields - Host: {localHostName}, Application: Cloud DA, Build: {clientBuild}");
 
                 string jobsEndpoint = CombineUrl(_config.GlobalSettings.SolviBexCloudServer, "/netZcom/rest/v4/gtx/printjobs/allnew");
 
@@ -666,8 +666,6 @@ namespace ElraRa
 
                 if (!response.Equals(default(Response)))
                 {
-                    string tempPath = TempPath;
-
                     Log.WriteToLog(BrinoNo.LogLevels.Information, "Number of Jobs Found: " + (response.PrintJobs?.Length ?? 0));
 
                     // A missing job array is treated as empty.
@@ -695,7 +693,7 @@ namespace ElraRa
 
                             // A job that fails or is not done ends the batch, so the last job ID
                             // never passes it and it is tried again first on the next cycle.
-                            if (!ProcessSingleJob(data, printerConfig, _jobsFileName, fetchPDF, managingQueue, _extension, headers))
+                            if (!ProcessSingleJob(data, printerConfig, jobsFileName, fetchPDF, managingQueue, extension, headers))
                                 break;
                         }
                         catch (Exception jobEx)
@@ -725,7 +723,7 @@ namespace ElraRa
             string jobsFileName,
             bool fetchPDF,
             bool managingQueue,
-            string _extension,
+            string extension,
             NameValueCollection headers)
         {
             // Create unique job identifier
@@ -755,7 +753,7 @@ namespace ElraRa
                 Stream file = null;
                 if (fetchPDF)
                 {
-                    _extension = ".pdf";
+                    extension = ".pdf";
                     file = WebRequestHelper(
                         CombineUrl(_config.GlobalSettings.SolviBexCloudServer,
                             "/patron/cloudjob/PTJ" + job.JobID + "_" + WebUtility.UrlEncode(job.FileName)),
@@ -771,7 +769,7 @@ namespace ElraRa
 
                     file = WebRequestHelper(
                         CombineUrl(_config.GlobalSettings.SolviBexCloudServer,
-                            "/patron/cloudjob/PTJ" + job.JobID + "_" + _extension),
+                            "/patron/cloudjob/PTJ" + job.JobID + "_" + extension),
                         "multipart/form-data",
                         "GET",
                         "",
@@ -796,9 +794,8 @@ namespace ElraRa
 
                     Log.WriteToLog(BrinoNo.LogLevels.Debug, $"[{printerConfig.PrinterName}] Sending Job to queue: " + printerConfig.LocalPrintQueue);
 
-                    string tempPath = TempPath;
                     // Example: JobID 1234 gives "<TempPath>\1234_.spl".
-                    string tempFilePath = Path.Combine(tempPath, job.JobID + "_" + _extension);
+                    string tempFilePath = Path.Combine(TempPath, job.JobID + "_" + extension);
                     using (var stream = File.Create(tempFilePath))
                     {
                         file.CopyTo(stream);
@@ -932,8 +929,7 @@ namespace ElraRa
 
                     Log.WriteToLog(BrinoNo.LogLevels.Debug, $"[{printerConfig.PrinterName}] Start of sending SPL to Printer");
 
-                    string tempPath = TempPath;
-                    string tempFilePath = Path.Combine(tempPath, job.JobID + "_" + _extension);
+                    string tempFilePath = Path.Combine(TempPath, job.JobID + "_" + extension);
                     byte[] printFile;
                     using (var stream = File.Create(tempFilePath))
                     {
@@ -1035,9 +1031,9 @@ namespace ElraRa
 
             // Enumerating a NameValueCollection yields its keys, and the indexer fetches each
             // value.
-            foreach (string kp in headers)
+            foreach (string key in headers)
             {
-                webRequest.Headers.Add(kp, headers[kp]);
+                webRequest.Headers.Add(key, headers[key]);
             }
 
             try
