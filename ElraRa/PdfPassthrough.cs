@@ -99,8 +99,8 @@ namespace ElraRa
         /// ESC plus UEL forms the Universal Exit Language sequence that opens and closes the PJL
         /// envelope.
         /// </summary>
-        private const byte ESC = 27;
-        private const string UEL = "%-12345X";
+        internal const byte ESC = 27;
+        internal const string UEL = "%-12345X";
         // Vendor profile table.
         private static readonly Dictionary<PrinterVendorKind, PdfPassthroughVendorProfile> VendorProfiles = new Dictionary<PrinterVendorKind, PdfPassthroughVendorProfile>
         {

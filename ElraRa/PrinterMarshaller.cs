@@ -279,7 +279,7 @@ namespace ElraRa
             // Latin-1 maps every byte to one char and back, so the printer data stays unchanged.
             Encoding latin1 = Encoding.GetEncoding(28591);
             string text = latin1.GetString(job);
-            const string uel = "\x1B%-12345X";
+            string uel = (char)PdfPassthrough.ESC + PdfPassthrough.UEL;
             string lines = (updateSplUserName ? $"@PJL SET USERNAME=\"{userName}\"\r\n" : "") +
                            (equitrac ? $"@PJL SET HOSTLOGINNAME=\"{userName}\"\r\n" : "");
 
